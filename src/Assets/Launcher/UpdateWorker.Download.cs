@@ -97,15 +97,16 @@ partial class UpdateWorker : MonoBehaviour
 		string errorText = "";
 		for (int i = 0; i < 3; i++) {
 
+			string tryUrl = url;
 			if (m_isUsingHttps && i == 0)
 			{
-				url = url.Replace ("http://", "https://");
+				tryUrl = url.Replace ("http://", "https://");
 			}
 			else
 			{
 				m_isUsingHttps = false;
 			}
-			m_www = new WWW(url);
+			m_www = new WWW(tryUrl);
 			yield return m_www;
 			while (!m_www.isDone && string.IsNullOrEmpty(m_www.error))
 			{

@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class StartTests : LauncherTest
+{
+	[Fact]
+	public void ReceiveDataWritesAPackCutInsideALengthHeader()
+	{
+		Boot();
+		byte[] pack = Pack("UI/a.txt", "the first file", "UI/Update/b.txt", "the second");
+		int cut = Pack("UI/a.txt", "the first file").Length + 2;
+		var worker = Launcher.GetComponent<UpdateWorker>();
+		worker.ReceiveData(pack.Take(cut).ToArray(), cut);
+		worker.ReceiveData(pack.Skip(cut).ToArray(), pack.Length - cut);
+		Assert.Equal("the first file", File.ReadAllText(Sd + "/TempDownload/UI/a.txt"));
+		Assert.Equal("the second", File.ReadAllText(Sd + "/TempDownload/UI/Update/b.txt"));
+	}
+
+	[Fact]
+	public void StartUpBuildsTheUiAndReadsTheSdStateFirst()
+	{
+		SdAt("1.0.3");
+		Write(Sd, "VersionInfo/CurrentSmallVersion.txt", "SmallVersion=2");
+		Write(Sd, "VersionInfo/FileList.txt", "UI/Update/PanelUpdate.assetbundle=41D5637A\nData/sd.txt=ABC");
+		Write(Sd, "Resources/Data/sd.txt", "kept");
+		Boot();
+		Until("txtVersion: 當前版本：1.0.3");
+		var canvas = (GameObject)Field("m_rootCanvasGo");
+		Assert.NotNull(canvas.transform.Find("PanelUpdateBg(Clone)"));
+		Assert.NotNull(Field("m_txtMsg"));
+		Assert.False(((GameObject)Field("m_panelTip")).activeSelf);
+		Assert.Equal("1.0.0", Global.appVersion);
+		Assert.Equal("http://127.0.0.1:18650/", Global.Dic["UpdateUrl"]);
+		Assert.Equal("2", Global.Dic["currentSmallVersion"]);
+		Assert.Equal("ABC", ((Dictionary<string, string>)Global.Dic["LocalVersionDic"])["Data/sd.txt"]);
+		Assert.Equal("751", ((Dictionary<string, string>)Global.Dic["LocalFileSizeDic"])["UI/Update/PanelUpdate.assetbundle"]);
+		Assert.True(File.Exists(Sd + "/Resources/Data/sd.txt"));
+	}
+
+	[Fact]
+	public void TheGameStartsFromThePackagesClientDll()
+	{
+		SdAt("1.0.1");
+		Release("Version=1.0.1\nBigVersion=1\nSmallVersion=0");
+		Boot();
+		Until("Driver: the game has started");
+		var canvas = (GameObject)Field("m_rootCanvasGo");
+		Assert.Contains("已經是最新版本", Log);
+		Assert.Contains(PlayerLoop.roots, go => go.name == "Driver" && go.GetComponent<MonoBehaviour>().GetType().Name == "Driver");
+		Assert.True(PlayerLoop.quit);
+		Assert.True(Player.RunUntil(() => !canvas && !Launcher, 5));
+	}
+}
