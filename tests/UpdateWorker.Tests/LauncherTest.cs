@@ -27,7 +27,6 @@ public abstract class LauncherTest : IDisposable
 	protected LauncherTest()
 	{
 		Server.folder = Www;
-		Global.Dic.Clear();
 		screen = TextWriter.Synchronized(log);
 		Console.SetOut(screen);
 	}
@@ -83,7 +82,11 @@ public abstract class LauncherTest : IDisposable
 			using (ZipArchive zip = ZipFile.Open(copy, ZipArchiveMode.Update))
 			{
 				ZipArchiveEntry entry = zip.GetEntry("assets/VersionInfo/GameDefine.txt");
-				string text = new StreamReader(entry.Open()).ReadToEnd();
+				string text;
+				using (var reader = new StreamReader(entry.Open()))
+				{
+					text = reader.ReadToEnd();
+				}
 				foreach (string line in gameDefine.Split('\n'))
 				{
 					text = Regex.Replace(text, "^" + line.Split('=')[0] + "=.*$", line, RegexOptions.Multiline);
@@ -96,6 +99,8 @@ public abstract class LauncherTest : IDisposable
 			}
 			package = copy;
 		}
+		lock (screen) log.GetStringBuilder().Clear();
+		Global.Dic.Clear();
 		Launcher = Player.Boot(package, Sd, keysHeld);
 	}
 
@@ -104,15 +109,34 @@ public abstract class LauncherTest : IDisposable
 		Assert.True(Player.RunUntil(() => Log.Contains(text), seconds), "never shown: " + text + "\n" + Log);
 	}
 
-	protected void Tap(string name, string then)
+	protected int Count(string text)
 	{
-		PlayerLoop.Tap(name);
-		Until(then);
+		return Regex.Matches(Log, Regex.Escape(text)).Count;
 	}
 
-	protected object Field(string name)
+	// Taps each name in a frame of its own, then runs the player a moment.
+	protected void Tap(params string[] names)
 	{
-		return typeof(UpdateWorker).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Launcher.GetComponent<UpdateWorker>());
+		foreach (string name in names)
+		{
+			PlayerLoop.Tap(name);
+		}
+		Player.RunUntil(() => false, 0.3);
+	}
+
+	protected object Call(string method)
+	{
+		return typeof(UpdateWorker).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Launcher.GetComponent<UpdateWorker>(), null);
+	}
+
+	protected FieldInfo Field(string name)
+	{
+		return typeof(UpdateWorker).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+	}
+
+	protected object Value(string field)
+	{
+		return Field(field).GetValue(Launcher.GetComponent<UpdateWorker>());
 	}
 
 	protected static string Crc(string content)
@@ -133,12 +157,17 @@ public abstract class LauncherTest : IDisposable
 		Write(Sd, "VersionInfo/CurrentVersion.txt", "Version=" + currentVersion);
 	}
 
+	protected static string PackageFileList
+	{
+		get { return File.ReadAllText(Path.Combine(Root, "src/Assets/StreamingAssets/VersionInfo/FileList.txt")); }
+	}
+
 	// The server's release: Version.txt, a VersionCheckList.txt, and under the version the package's
 	// files plus these ones (path, content, ...) in FileList.txt and FileSize.txt, and these files.
 	protected void Release(string versionTxt, params string[] files)
 	{
 		string version = Regex.Match(versionTxt, "^Version=(.*)$", RegexOptions.Multiline).Groups[1].Value;
-		var fileList = new StringBuilder(File.ReadAllText(Path.Combine(Root, "src/Assets/StreamingAssets/VersionInfo/FileList.txt")));
+		var fileList = new StringBuilder(PackageFileList);
 		var fileSize = new StringBuilder(File.ReadAllText(Path.Combine(Root, "src/Assets/StreamingAssets/VersionInfo/FileSize.txt")));
 		for (int i = 0; i < files.Length; i += 2)
 		{

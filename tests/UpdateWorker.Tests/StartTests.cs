@@ -28,10 +28,10 @@ public class StartTests : LauncherTest
 		Write(Sd, "Resources/Data/sd.txt", "kept");
 		Boot();
 		Until("txtVersion: 當前版本：1.0.3");
-		var canvas = (GameObject)Field("m_rootCanvasGo");
+		var canvas = (GameObject)Value("m_rootCanvasGo");
 		Assert.NotNull(canvas.transform.Find("PanelUpdateBg(Clone)"));
-		Assert.NotNull(Field("m_txtMsg"));
-		Assert.False(((GameObject)Field("m_panelTip")).activeSelf);
+		Assert.NotNull(Value("m_txtMsg"));
+		Assert.False(((GameObject)Value("m_panelTip")).activeSelf);
 		Assert.Equal("1.0.0", Global.appVersion);
 		Assert.Equal("http://127.0.0.1:18650/", Global.Dic["UpdateUrl"]);
 		Assert.Equal("2", Global.Dic["currentSmallVersion"]);
@@ -41,13 +41,26 @@ public class StartTests : LauncherTest
 	}
 
 	[Fact]
+	public void ANewPackageVersionClearsTheSdFolders()
+	{
+		Write(Sd, "VersionInfo/AppVersion.txt", "Version=0.9.0");
+		Write(Sd, "VersionInfo/CurrentVersion.txt", "Version=0.9.5");
+		Write(Sd, "TempDownload/Data/a.txt", "a");
+		Write(Sd, "Resources/Data/b.txt", "b");
+		Boot();
+		Until("txtVersion: 當前版本：1.0.0");
+		Assert.False(File.Exists(Sd + "/TempDownload/Data/a.txt"));
+		Assert.False(File.Exists(Sd + "/Resources/Data/b.txt"));
+	}
+
+	[Fact]
 	public void TheGameStartsFromThePackagesClientDll()
 	{
 		SdAt("1.0.1");
 		Release("Version=1.0.1\nBigVersion=1\nSmallVersion=0");
 		Boot();
 		Until("Driver: the game has started");
-		var canvas = (GameObject)Field("m_rootCanvasGo");
+		var canvas = (GameObject)Value("m_rootCanvasGo");
 		Assert.Contains("已經是最新版本", Log);
 		Assert.Contains(PlayerLoop.roots, go => go.name == "Driver" && go.GetComponent<MonoBehaviour>().GetType().Name == "Driver");
 		Assert.True(PlayerLoop.quit);

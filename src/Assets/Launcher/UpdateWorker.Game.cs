@@ -144,6 +144,8 @@ partial class UpdateWorker : MonoBehaviour
 		string serverVersion = Global.Dic["ServerVersion"].ToString();
 		string serverSmallVersion = Global.Dic["ServerSmallVersion"].ToString();
 		string serverVersionPatch = Global.Dic["ServerVersionPatch"].ToString();
+		int.TryParse(Global.Dic["UpdateMode"].ToString(), out m_updateMode);
+		m_needPatch = m_updateMode == 1 ? 1 : 0;
         if (serverVersionDic == null)
         {
             serverVersionDic = Global.Dic["ServerVersionDic"] as Dictionary<string, string>;

@@ -467,6 +467,8 @@ partial class UpdateWorker : MonoBehaviour
             Global.Dic["ServerSmallVersion"] = (m_useDebugUpdateVersion) ? TryGetValue(serverDic, "PrepareSmallVersion") : TryGetValue(serverDic, "SmallVersion");
             Global.Dic["ServerVersionPatch"] = (m_useDebugUpdateVersion) ? TryGetValue(serverDic, "PreparePatchVersion") : TryGetValue(serverDic, "PatchVersion");
             Global.Dic["UpdateMode"] = TryGetValue(serverDic, "UpdateMode");
+            Global.Dic["googleEnAddress"] = serverDic.ContainsKey("googleEnAddress") ? serverDic["googleEnAddress"] : null;
+            Global.Dic["iOSUpdateAddress"] = serverDic.ContainsKey("iOSUpdateAddress") ? serverDic["iOSUpdateAddress"] : null;
 			m_isUsingHttps = !string.IsNullOrEmpty(TryGetValue(serverDic, "UsingHttpsRes")) && TryGetValue(serverDic, "UsingHttpsRes") == ("1");
 		}
 		LogDebug("最新版本号："+Global.Dic["ServerVersion"]);
@@ -556,7 +558,10 @@ partial class UpdateWorker : MonoBehaviour
 			Global.Dic["ServerFileSizeDic"] = new Dictionary<string, string>(Global.Dic["LocalFileSizeDic"] as Dictionary<string, string>);
 		}
 
-		FnSdkCheckUpdate();
+		if (Application.platform == RuntimePlatform.Android)
+			FnSdkCheckUpdate();
+		else
+			PcCheckUpdate();
 	}
 
     public static void SendLogServer(int code, string msg = "", params object[] args)
