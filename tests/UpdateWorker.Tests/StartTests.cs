@@ -15,6 +15,14 @@ public class StartTests : LauncherTest
 		var worker = Launcher.GetComponent<UpdateWorker>();
 		worker.ReceiveData(pack.Take(cut).ToArray(), cut);
 		worker.ReceiveData(pack.Skip(cut).ToArray(), pack.Length - cut);
+		Assert.Equal("the second", File.ReadAllText(Sd + "/TempDownload/UI/Update/b.txt"));
+
+		// The header's other half comes in chunks of under four bytes: one byte, then one with the record's first.
+		Directory.Delete(Sd + "/TempDownload", true);
+		worker.ReceiveData(pack.Take(cut).ToArray(), cut);
+		worker.ReceiveData(pack.Skip(cut).Take(1).ToArray(), 1);
+		worker.ReceiveData(pack.Skip(cut + 1).Take(2).ToArray(), 2);
+		worker.ReceiveData(pack.Skip(cut + 3).ToArray(), pack.Length - cut - 3);
 		Assert.Equal("the first file", File.ReadAllText(Sd + "/TempDownload/UI/a.txt"));
 		Assert.Equal("the second", File.ReadAllText(Sd + "/TempDownload/UI/Update/b.txt"));
 	}
@@ -65,5 +73,10 @@ public class StartTests : LauncherTest
 		Assert.Contains(PlayerLoop.roots, go => go.name == "Driver" && go.GetComponent<MonoBehaviour>().GetType().Name == "Driver");
 		Assert.True(PlayerLoop.quit);
 		Assert.True(Player.RunUntil(() => !canvas && !Launcher, 5));
+
+		Write(Sd, "Resources/Managed/Client.dll.bytes", "not an assembly");
+		Boot();
+		Until("主程序集解析失败");
+		Assert.True(Player.RunUntil(() => ApmRecords("code=1018&code_msg=主程序集解析失败 " + Crc("not an assembly") + "&").Length == 1, 5));
 	}
 }

@@ -91,6 +91,12 @@ public class VersionTests : LauncherTest
 		Assert.Contains("Call setAndroidCallbackUnityObjectName(UpdateWorker)\nAndroidJavaObject.Call setDebug(True)\nAndroidJavaObject.Call checkUpdate()\nAndroidJavaObject.Call OpenLog()", Log);
 		Launcher.SendMessage("AndroidCheckUpdate", "onNotNewVersion");
 		Assert.Equal(2, Count("已經是最新版本"));
+
+		// An update with no outside list stored still saves the server's file list.
+		Global.Dic.Remove("OutsideDic");
+		Global.currentVersion = "1.0.0";
+		Launcher.SendMessage("AndroidCheckUpdate", "onNotNewVersion");
+		Assert.True(File.Exists(Sd + "/VersionInfo/FileList.txt"));
 	}
 
 	[Fact]

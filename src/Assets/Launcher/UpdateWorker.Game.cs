@@ -35,7 +35,8 @@ partial class UpdateWorker : MonoBehaviour
         }
 
 		LogDebug("主程序集加载完毕：" + CRC32String(bytes));
-		var cliAsm = Assembly.Load(bytes);
+		Assembly cliAsm = null;
+		try { cliAsm = Assembly.Load(bytes); } catch (BadImageFormatException) { }
         if (cliAsm != null)
         {
             Type type = cliAsm.GetType("Driver", true);
@@ -439,7 +440,7 @@ partial class UpdateWorker : MonoBehaviour
 			StringBuilder fileListSb = new StringBuilder();
 			foreach (var keypair in serverVersionDic)
 			{
-				if (outsideDic.ContainsKey(keypair.Key))
+				if (outsideDic != null && outsideDic.ContainsKey(keypair.Key))
 				{
 					fileListSb.AppendLine(keypair.Key + "=" + keypair.Value + "=" + "outside");
 				}

@@ -841,7 +841,7 @@ partial class UpdateWorker : MonoBehaviour
 		int cnt = 0;
 		while (cnt < dataLength) {
 			LogDebug("process 1cnt:" + cnt + "dataLength:" + dataLength);
-			if (m_length == 0 && dataLength - cnt >= DOWNLOAD_HEADER_SIZE) {	
+			if (m_length == 0 && dataLength - cnt >= DOWNLOAD_HEADER_SIZE - m_cacheCnt) {	
 				int r = DOWNLOAD_HEADER_SIZE - m_cacheCnt;
 				Array.Copy (data, cnt, cache, m_cacheCnt, r);
 				m_length = ToInt (cache);
@@ -851,8 +851,8 @@ partial class UpdateWorker : MonoBehaviour
 				LogDebug ("process header size:" + m_length);
 				continue;
 			} else if (m_length == 0 && dataLength - cnt < DOWNLOAD_HEADER_SIZE) {
-				Array.Copy (data, cnt, cache, 0, dataLength - cnt);
-				m_cacheCnt = dataLength - cnt;
+				Array.Copy (data, cnt, cache, m_cacheCnt, dataLength - cnt);
+				m_cacheCnt += dataLength - cnt;
 				cnt = dataLength;
 				LogDebug ("not match process header size:" + cnt);
 				continue;
