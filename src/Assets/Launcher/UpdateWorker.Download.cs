@@ -90,7 +90,7 @@ partial class UpdateWorker : MonoBehaviour
 	private const int APM_CHECKLIST = 1009;
 	private const int APM_DOWNLOAD_FAIL = 1019;
 
-	private IEnumerator BeginSafeDownload(string url, Func<Dictionary<string,string>,object> readFunc, int errorCode = 0, string crc = null, Dictionary<string,string> dic2 = null)
+	private IEnumerator BeginSafeDownload(string url, Func<Dictionary<string,string>,object> readFunc, int errorCode = 0, string crc = null, Dictionary<string,string> thirdFieldDic = null)
 	{
 		LogDebug ("开始安全下载：" + url);
 		object fileData = null;
@@ -113,7 +113,7 @@ partial class UpdateWorker : MonoBehaviour
 				yield return null;
 			}
 
-			fileData = readFunc (dic2);
+			fileData = readFunc (thirdFieldDic);
 			if (fileData != null) {
 				if (crc != null && fileData is byte[]) {
 					string downCRC = CRC32String (fileData as byte[]);
@@ -272,7 +272,7 @@ partial class UpdateWorker : MonoBehaviour
 		return data;
 	} 
 	
-	private Dictionary<string, string> ReadSimpleConfig(Dictionary<string,string> dic2 = null)
+	private Dictionary<string, string> ReadSimpleConfig(Dictionary<string,string> thirdFieldDic = null)
 	{
 		bool debug = false;
 
@@ -332,17 +332,17 @@ partial class UpdateWorker : MonoBehaviour
 			var tokens = array[i].Split(new char[]{'='});
 			if(tokens.Length > 0)
 			{
-				if(dic2 != null)
+				if(thirdFieldDic != null)
 				{
 					//index1表示此资源来自包外
 					if(tokens.Length >= 3)
 					{
 						if(tokens[2]=="outside")
 						{
-							dic2[tokens[0]]=tokens[1];
+							thirdFieldDic[tokens[0]]=tokens[1];
 						}
 						else{
-							dic2[tokens[0]]=tokens[2];
+							thirdFieldDic[tokens[0]]=tokens[2];
 						}
 					}
 				}

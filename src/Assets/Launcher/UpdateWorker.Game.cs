@@ -289,11 +289,11 @@ partial class UpdateWorker : MonoBehaviour
                     LogUser("確認下載");
 
 					Regex smallpkgtip = new Regex("<smallpkgtip>(.*)</smallpkgtip>", RegexOptions.Singleline);
-					Match single = smallpkgtip.Match(log);	
+					Match tipMatch = smallpkgtip.Match(log);	
 					string sdVersion = Global.Dic.ContainsKey("SdAppVersion") ? Global.Dic["SdAppVersion"].ToString() : null;
-					if (single.Success && (string.IsNullOrEmpty(sdVersion)) && Global.Dic["GameDefineIsSmallPkg"].ToString() == "1")
+					if (tipMatch.Success && (string.IsNullOrEmpty(sdVersion)) && Global.Dic["GameDefineIsSmallPkg"].ToString() == "1")
 					{
-						log = single.Groups[1].Value;
+						log = tipMatch.Groups[1].Value;
 					}
 
 					log = smallpkgtip.Replace(log, "");

@@ -93,7 +93,7 @@ partial class UpdateWorker : MonoBehaviour
 
     private void PcCheckUpdate()
     {
-        string sdkAppVersion = Global.Dic.ContainsKey("SdAppVersion") ? Global.Dic["SdAppVersion"].ToString() : null;
+        string sdAppVersion = Global.Dic.ContainsKey("SdAppVersion") ? Global.Dic["SdAppVersion"].ToString() : null;
 		var localVersionDic = Global.Dic["LocalVersionDic"] as Dictionary<string, string>;
 		var serverVersionDic = Global.Dic["ServerVersionDic"] as Dictionary<string, string>;
 		var localCopyVersionDic = new Dictionary<string, string> (localVersionDic);
@@ -101,7 +101,7 @@ partial class UpdateWorker : MonoBehaviour
         localCopyVersionDic["Managed/UpdateWorker.dll.bytes"] = serverVersionDic["Managed/UpdateWorker.dll.bytes"];
 
         //如果没有记录上一个应用包版本，或者包已经改变
-        if (string.IsNullOrEmpty(sdkAppVersion) || sdkAppVersion != Global.appVersion)
+        if (string.IsNullOrEmpty(sdAppVersion) || sdAppVersion != Global.appVersion)
         {
             LogUser("校驗本地資源");
             try

@@ -23,7 +23,7 @@ partial class UpdateWorker : MonoBehaviour
 	private const string PLATFORM = "android";
 	private const string APM_URL = "http://apm.example/api/apm/APM_APP_ID";
 	private const int DOWNLOAD_HEADER_SIZE = 4;	
-	private const int APM_DNSEXCE = 1204;
+	private const int APM_DNS_EXCEPTION = 1204;
     #endregion
 
 	private GameObject m_eventSystemGo;
@@ -650,7 +650,7 @@ partial class UpdateWorker : MonoBehaviour
                     HttpRequest(data.ToString() , new WebProxy(ip, 80));
                 }
 
-                HttpRequest(GetPostApmData(APM_DNSEXCE, string.Format("ip:{0} status:{1} msg:{2}", ip, ex.Status, ex.Message) ));
+                HttpRequest(GetPostApmData(APM_DNS_EXCEPTION, string.Format("ip:{0} status:{1} msg:{2}", ip, ex.Status, ex.Message) ));
                 
             }
         }
@@ -674,15 +674,15 @@ partial class UpdateWorker : MonoBehaviour
     }
 
     //dnspod解析
-    private static string DnsRetryGet( string doMain)
+    private static string DnsRetryGet( string domain)
     {
-        string ret2;
+        string ip;
         string url = "http://119.29.29.29/d?dn=";
         Regex validate = new Regex(@"((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)");
 
         try
         {
-            url = doMain.Length > 1 ? url + doMain : "";
+            url = domain.Length > 1 ? url + domain : "";
             HttpWebRequest httpwr = (HttpWebRequest)HttpWebRequest.Create(url);
             httpwr.Method = "GET";
             httpwr.Timeout = 5000;
@@ -692,13 +692,13 @@ partial class UpdateWorker : MonoBehaviour
             string[] ips = result.Split(';');
             sr.Close();
             webre.Close();
-            ret2 = validate.IsMatch(ips[0]) ? ips[0] : "0";
+            ip = validate.IsMatch(ips[0]) ? ips[0] : "0";
         }
         catch
         {
             return "0";        
         }
-        return ret2;
+        return ip;
     }
 
 	private static Dictionary<int, bool> m_apmCodeDic = new Dictionary<int, bool>();
@@ -896,9 +896,9 @@ partial class UpdateWorker : MonoBehaviour
 		int index = m_fileName.IndexOf ("/");
 		if (index != -1) {
 			string dir = Path.GetDirectoryName (m_fileName);
-			string ser = download_path + dir;
-			if (!Directory.Exists(ser)) {
-				Directory.CreateDirectory (ser);
+			string dirPath = download_path + dir;
+			if (!Directory.Exists(dirPath)) {
+				Directory.CreateDirectory (dirPath);
 			}
 		}
 
