@@ -144,7 +144,7 @@ partial class UpdateWorker : MonoBehaviour
 					//提取域名
 					string domain = new Uri(url).Host;
 					//DNS解析
-					System.Net.IPAddress[] ips = Dns.GetHostAddresses(domain);
+					IPAddress[] ips = Dns.GetHostAddresses(domain);
 					string[] strIps = new string[ips.Length];
 					for (int j = 0;j < strIps.Length;j++)
 					{
@@ -400,9 +400,9 @@ partial class UpdateWorker : MonoBehaviour
         
 		if(!string.IsNullOrEmpty(path))
 		{
-			if(!System.IO.Directory.Exists(path))
+			if(!Directory.Exists(path))
 			{
-				System.IO.Directory.CreateDirectory(path);
+				Directory.CreateDirectory(path);
 			}
 		}
 	}

@@ -469,7 +469,7 @@ partial class UpdateWorker : MonoBehaviour
             Global.Dic["UpdateMode"] = TryGetValue(serverDic, "UpdateMode");
             Global.Dic["googleEnAddress"] = serverDic.ContainsKey("googleEnAddress") ? serverDic["googleEnAddress"] : null;
             Global.Dic["iOSUpdateAddress"] = serverDic.ContainsKey("iOSUpdateAddress") ? serverDic["iOSUpdateAddress"] : null;
-			m_isUsingHttps = !string.IsNullOrEmpty(TryGetValue(serverDic, "UsingHttpsRes")) && TryGetValue(serverDic, "UsingHttpsRes") == ("1");
+			m_isUsingHttps = !string.IsNullOrEmpty(TryGetValue(serverDic, "UsingHttpsRes")) && TryGetValue(serverDic, "UsingHttpsRes") == "1";
 		}
 		LogDebug("最新版本号："+Global.Dic["ServerVersion"]);
 		LogDebug("最新大包版本号："+Global.Dic["ServerBigVersion"]);
@@ -603,7 +603,7 @@ partial class UpdateWorker : MonoBehaviour
 
     private static string GetPostApmData(int code, string msg)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.Append("&server_id=0");
         sb.Append("&uid=0");
         sb.Append("&log_time=");
@@ -664,7 +664,7 @@ partial class UpdateWorker : MonoBehaviour
         if (proxy != null) http.Proxy = proxy;
         http.ContentType = "application/x-www-form-urlencoded";
         http.ServicePoint.Expect100Continue = false;
-        var bytes = (Encoding.UTF8.GetBytes(content));
+        var bytes = Encoding.UTF8.GetBytes(content);
         http.ContentLength = bytes.Length;
         var stream = http.GetRequestStream();
         stream.Write(bytes, 0, bytes.Length);
@@ -813,7 +813,7 @@ partial class UpdateWorker : MonoBehaviour
 	#region prepare
 	private static long GetTimeStamp()
 	{
-		return (long)DateTime.Now.Ticks/10000000;
+		return DateTime.Now.Ticks/TimeSpan.TicksPerSecond;
 	}
 	
 	private string patch_dir = "patch";
