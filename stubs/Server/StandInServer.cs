@@ -1,10 +1,12 @@
 // Stand-in for the game's update server and its APM server, on 127.0.0.1: GET serves the files of a
-// folder (query strings ignored), and each POST's form body is printed and kept as an APM record.
+// folder (query strings ignored), and each POST's form body is printed and kept as an APM record,
+// its fields decoded.
 // It answers proxied requests too ("GET http://host/path"), so it serves as a run's HTTP_PROXY:
 // the launcher's APM address then lands here. Anything but plain HTTP (a TLS hello) is closed at once.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -68,7 +70,7 @@ public class StandInServer
 					{
 						read += stream.Read(body, read, body.Length - read);
 					}
-					string record = Encoding.UTF8.GetString(body);
+					string record = string.Join("&", Encoding.UTF8.GetString(body).Split('&').Select(WebUtility.UrlDecode));
 					lock (apmRecords)
 					{
 						apmRecords.Add(record);

@@ -52,10 +52,10 @@ public class FailureTests : LauncherTest
 	[Fact]
 	public void ApmErrorsArePostedAndAUniqueCodeOnlyOnce()
 	{
-		UpdateWorker.SendLogServer(1901, "first {0}", "error");
+		UpdateWorker.SendLogServer(1901, "first {0} 1+1=2 & 中", "error");
 		UpdateWorker.SendLogServerUnique(1902, "unique");
 		UpdateWorker.SendLogServerUnique(1902, "again");
-		Assert.True(Player.RunUntil(() => ApmRecords("code=1901&code_msg=first error&").Length == 1 && ApmRecords("code=1902&").Length == 1, 5));
+		Assert.True(Player.RunUntil(() => ApmRecords("code=1901&code_msg=first error 1+1=2 & 中&").Length == 1 && ApmRecords("code=1902&").Length == 1, 5));
 		Player.RunUntil(() => false, 0.5);
 		Assert.Single(ApmRecords("code=1902&"));
 	}

@@ -23,6 +23,8 @@ public abstract class LauncherTest : IDisposable
 	readonly TextWriter screen;
 	readonly TextWriter console = Console.Out;
 	protected GameObject Launcher;
+	// Entries under assets/ that Boot takes out of the package.
+	protected string[] Removed = { };
 
 	protected LauncherTest()
 	{
@@ -74,13 +76,17 @@ public abstract class LauncherTest : IDisposable
 	protected void Boot(string gameDefine = "", params string[] keysHeld)
 	{
 		string package = Path.Combine(Root, "build", "UpdateWorker.apk");
-		if (gameDefine != "")
+		if (gameDefine != "" || Removed.Length > 0)
 		{
 			string copy = Path.Combine(Sd + "-apk", "UpdateWorker.apk");
 			Directory.CreateDirectory(Path.GetDirectoryName(copy));
 			File.Copy(package, copy, true);
 			using (ZipArchive zip = ZipFile.Open(copy, ZipArchiveMode.Update))
 			{
+				foreach (string removed in Removed)
+				{
+					zip.GetEntry("assets/" + removed).Delete();
+				}
 				ZipArchiveEntry entry = zip.GetEntry("assets/VersionInfo/GameDefine.txt");
 				string text;
 				using (var reader = new StreamReader(entry.Open()))

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class StartTests : LauncherTest
@@ -46,6 +48,31 @@ public class StartTests : LauncherTest
 		Assert.Equal("ABC", ((Dictionary<string, string>)Global.Dic["LocalVersionDic"])["Data/sd.txt"]);
 		Assert.Equal("751", ((Dictionary<string, string>)Global.Dic["LocalFileSizeDic"])["UI/Update/PanelUpdate.assetbundle"]);
 		Assert.True(File.Exists(Sd + "/Resources/Data/sd.txt"));
+	}
+
+	[Fact]
+	public void MissingUiBundlesAreReportedAndTheGameStillStarts()
+	{
+		SdAt("1.0.1");
+		Release("Version=1.0.1\nBigVersion=1\nSmallVersion=0");
+		Removed = new[] { "UI/Update/PanelUpdateBg.assetbundle", "AtlasAlpha/UpdateWorker_a.assetbundle", "Shader/SpriteETC.assetbundle", "UI/Update/PanelUpdate.assetbundle" };
+		Boot();
+		Until("Driver: the game has started");
+		Assert.Single(ApmRecords("code=1001&"));
+	}
+
+	[Fact]
+	public void TheEtcMaterialGoesOnEveryImageWhoseTextureIsNamedWithAnUnderscore()
+	{
+		var panel = new GameObject("PanelUpdate");
+		panel.AddComponent<Image>();
+		var child = new GameObject("imgProgress");
+		child.transform.SetParent(panel.transform, false);
+		Image image = child.AddComponent<Image>();
+		image.sprite = new Sprite { texture = new Texture2D { name = "UpdateWorker_rgb" } };
+		var etcShader = new Shader { name = "UI/SpriteETC" };
+		typeof(UpdateWorker).GetMethod("DealImageEtc", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { panel, etcShader, new Texture2D() });
+		Assert.Same(etcShader, image.material.shader);
 	}
 
 	[Fact]

@@ -30,6 +30,19 @@ public class UpdateTests : LauncherTest
 		Assert.DoesNotContain("PanelTip/", Log);
 	}
 
+	[Fact]
+	public void AFileThatCannotBeMergedKeepsTheVersionAndTheDownload()
+	{
+		SdAt("1.0.0");
+		Release(Next, "Data/new.txt", "new");
+		Directory.CreateDirectory(Sd + "/Resources/Data/new.txt");
+		Boot();
+		Until("整合資源出錯");
+		Assert.Equal("Version=1.0.0", File.ReadAllText(Sd + "/VersionInfo/CurrentVersion.txt"));
+		Assert.Equal("new", File.ReadAllText(Sd + "/TempDownload/Data/new.txt"));
+		Assert.DoesNotContain("Driver", Log);
+	}
+
 	// A 3 MB update, with an UpdateLog.txt that has a tip for the small package.
 	void BigRelease()
 	{

@@ -35,6 +35,12 @@ public class VersionTests : LauncherTest
 		Boot();
 		Until("已經是最新版本");
 		Assert.Equal("1.0.0", Global.Dic["ServerVersion"]);
+
+		// Versions compare by number: 1.0.10 is newer than the package's 1.0.9.
+		Release("Version=1.0.10\nBigVersion=1\nSmallVersion=0");
+		Boot("Version=1.0.9");
+		Until("checkUpdate()");
+		Assert.Equal("1.0.10", Global.Dic["ServerVersion"]);
 	}
 
 	[Fact]
@@ -58,11 +64,15 @@ public class VersionTests : LauncherTest
 	public void ANewBigVersionSendsAndroidToGooglePlay()
 	{
 		SdAt("1.0.0");
-		Release("Version=2.0.0\nBigVersion=2\nSmallVersion=0\ngoogleEnAddress=https://play.example/launcher");
 		Boot();
+		Until("btnOk/Text: 重試");
+		Release("Version=2.0.0\nBigVersion=2\nSmallVersion=0\ngoogleEnAddress=https://play.example/store?id=launcher");
+		Tap("btnOk");
 		Until("點擊更新前往Google商店下載");
 		Tap("btnOk");
-		Until("Application.OpenURL https://play.example/launcher");
+		Until("Application.OpenURL https://play.example/store?id=launcher");
+		Player.RunUntil(() => false, 0.5);
+		Assert.DoesNotContain("Driver: the game has started", Log);
 	}
 
 	[Fact]

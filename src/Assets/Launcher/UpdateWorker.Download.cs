@@ -39,6 +39,7 @@ partial class UpdateWorker : MonoBehaviour
 			Button okBtn = okTrans.GetComponent<Button>();
 			if (okBtn != null)
 			{
+				okBtn.onClick.RemoveAllListeners();
 				if (okCallback != null)
 				{
 					okBtn.onClick.AddListener(okCallback);
@@ -57,6 +58,7 @@ partial class UpdateWorker : MonoBehaviour
 			Button cancelBtn = cancelTrans.GetComponent<Button>();
 			if (cancelBtn != null)
 			{
+				cancelBtn.onClick.RemoveAllListeners();
 				if (cancelCallback != null)
 				{
 					cancelBtn.onClick.AddListener(cancelCallback);
@@ -329,7 +331,7 @@ partial class UpdateWorker : MonoBehaviour
 		var array = raw.Split(new char[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries);
 		for(int i=0; i<array.Length; i++)
 		{
-			var tokens = array[i].Split(new char[]{'='});
+			var tokens = array[i].Split(new char[]{'='}, thirdFieldDic != null ? 3 : 2);
 			if(tokens.Length > 0)
 			{
 				if(thirdFieldDic != null)

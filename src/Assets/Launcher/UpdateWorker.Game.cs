@@ -434,6 +434,8 @@ partial class UpdateWorker : MonoBehaviour
 			catch (Exception ex)
 			{
                 SendLogServerUnique(1015, ex.Message);//先不区分组，包含已经加入的异常经常
+				LogUser("整合資源出錯");
+				yield break;
 			}
 			//开始保存
 			LogUser("保存檔案列表", SdRootPath + InfoDir + "FileList.txt");

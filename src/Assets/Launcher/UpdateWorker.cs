@@ -155,7 +155,7 @@ partial class UpdateWorker : MonoBehaviour
 		{
 			SendLogServer(1001,www.error);
 		}
-		UnityEngine.Object galleryBg = www.assetBundle.Load("PanelUpdateBg");
+		UnityEngine.Object galleryBg = www.assetBundle != null ? www.assetBundle.Load("PanelUpdateBg") : null;
 		if(galleryBg != null)
 		{
 			var go = Instantiate(galleryBg) as GameObject;
@@ -335,7 +335,7 @@ partial class UpdateWorker : MonoBehaviour
 		{
 			SendLogServer(1007,www.error);
 		}
-		Texture2D alphaTex = www.assetBundle.mainAsset as Texture2D;
+		Texture2D alphaTex = www.assetBundle != null ? www.assetBundle.mainAsset as Texture2D : null;
 
 		www = BeginLoadResource ("Shader/SpriteETC.assetbundle");
 		m_uiResList.Add (www);
@@ -345,7 +345,7 @@ partial class UpdateWorker : MonoBehaviour
 		{
 			SendLogServer(1007,www.error);
 		}
-		Shader etcShader = www.assetBundle.mainAsset as Shader;
+		Shader etcShader = www.assetBundle != null ? www.assetBundle.mainAsset as Shader : null;
 
 		www = BeginLoadResource ("Font/Normal.assetbundle", true);
 		m_uiResList.Add (www);
@@ -366,7 +366,7 @@ partial class UpdateWorker : MonoBehaviour
 			SendLogServer(1007,www.error);
 		}
 		//检查更新UI
-		UnityEngine.Object galleryTemplate = www.assetBundle.Load("PanelUpdate");
+		UnityEngine.Object galleryTemplate = www.assetBundle != null ? www.assetBundle.Load("PanelUpdate") : null;
         if (galleryTemplate != null)
         {
             var go = Instantiate(galleryTemplate) as GameObject;
@@ -425,7 +425,10 @@ partial class UpdateWorker : MonoBehaviour
 		//加载完后释放bundle
 		for(int i=0; i<m_uiResList.Count; i++)
 		{
-			m_uiResList[i].assetBundle.Unload(false);
+			if (m_uiResList[i].assetBundle != null)
+			{
+				m_uiResList[i].assetBundle.Unload(false);
+			}
 			m_uiResList[i].Dispose();
 		}
 		m_uiResList.Clear();
@@ -497,7 +500,7 @@ partial class UpdateWorker : MonoBehaviour
                 Global.Dic["ServerSmallVersion"] = "0";
                 LogDebug("VersionCheckList匹配：包内" + Global.appVersion + "-->" + versionCheckDic[Global.appVersion]);
             }
-            else if (Global.appVersion.CompareTo(Global.Dic["ServerVersion"]) > 0)
+            else if (string.IsNullOrEmpty(Global.Dic["ServerVersion"].ToString()) || new Version(Global.appVersion) > new Version(Global.Dic["ServerVersion"].ToString()))
             {
                 //包内版本号大于最新版本时直接用当前版本号
                 Global.Dic["ServerVersion"] = Global.currentVersion; 
@@ -611,7 +614,7 @@ partial class UpdateWorker : MonoBehaviour
         sb.Append("&code=");
         sb.Append(code);
         sb.Append("&code_msg=");
-        sb.Append(msg);
+        sb.Append(Uri.EscapeDataString(msg));
         sb.Append("&did=");
         sb.Append(SystemInfo.deviceUniqueIdentifier);
         sb.Append("&device=");
@@ -644,13 +647,19 @@ partial class UpdateWorker : MonoBehaviour
             {
                 string ip = DnsRetryGet( "apm.example" );
 
-                if (!ip.Equals("0")) {
-                    //得到反代IP 重新发送
-                    print( "获取到DNS重连IP: " + ip );
-                    HttpRequest(data.ToString() , new WebProxy(ip, 80));
-                }
+                try
+                {
+                    if (!ip.Equals("0")) {
+                        //得到反代IP 重新发送
+                        print( "获取到DNS重连IP: " + ip );
+                        HttpRequest(data.ToString() , new WebProxy(ip, 80));
+                    }
 
-                HttpRequest(GetPostApmData(APM_DNS_EXCEPTION, string.Format("ip:{0} status:{1} msg:{2}", ip, ex.Status, ex.Message) ));
+                    HttpRequest(GetPostApmData(APM_DNS_EXCEPTION, string.Format("ip:{0} status:{1} msg:{2}", ip, ex.Status, ex.Message) ));
+                }
+                catch (WebException)
+                {
+                }
                 
             }
         }
@@ -666,9 +675,10 @@ partial class UpdateWorker : MonoBehaviour
         http.ServicePoint.Expect100Continue = false;
         var bytes = Encoding.UTF8.GetBytes(content);
         http.ContentLength = bytes.Length;
-        var stream = http.GetRequestStream();
-        stream.Write(bytes, 0, bytes.Length);
-        stream.Close();
+        using (var stream = http.GetRequestStream())
+        {
+            stream.Write(bytes, 0, bytes.Length);
+        }
         var res = http.GetResponse();
         res.Close();
     }
@@ -686,13 +696,13 @@ partial class UpdateWorker : MonoBehaviour
             HttpWebRequest httpwr = (HttpWebRequest)HttpWebRequest.Create(url);
             httpwr.Method = "GET";
             httpwr.Timeout = 5000;
-            WebResponse webre = httpwr.GetResponse();
-            StreamReader sr = new StreamReader(webre.GetResponseStream(), Encoding.UTF8);
-            string result = sr.ReadToEnd();
-            string[] ips = result.Split(';');
-            sr.Close();
-            webre.Close();
-            ip = validate.IsMatch(ips[0]) ? ips[0] : "0";
+            using (WebResponse webre = httpwr.GetResponse())
+            using (StreamReader sr = new StreamReader(webre.GetResponseStream(), Encoding.UTF8))
+            {
+                string result = sr.ReadToEnd();
+                string[] ips = result.Split(';');
+                ip = validate.IsMatch(ips[0]) ? ips[0] : "0";
+            }
         }
         catch
         {
@@ -738,12 +748,12 @@ partial class UpdateWorker : MonoBehaviour
         {
             if (!img.sprite|| !img.sprite.texture)
             {
-                return;
+                continue;
             }
             var names = img.sprite.texture.name.Split('_');
             if (names.Length < 2)
             {
-                return;
+                continue;
             }
             string shaderName = img.materialForRendering.shader.name;
             if (shaderName == "UI/Default" || shaderName == "UI/SpriteETC")
@@ -879,10 +889,11 @@ partial class UpdateWorker : MonoBehaviour
         {
             var length = proto[0];
             m_fileName = Encoding.UTF8.GetString(proto, 1, length);
-            var fs = File.Create(GetDownloadFilePath());
-            var index = 1 + length;
-            fs.Write(proto, index, proto.Length - index);
-            fs.Close();
+            using (var fs = File.Create(GetDownloadFilePath()))
+            {
+                var index = 1 + length;
+                fs.Write(proto, index, proto.Length - index);
+            }
         }
         catch (Exception ex)
         {
