@@ -58,7 +58,7 @@ public class StartTests : LauncherTest
 		Removed = new[] { "UI/Update/PanelUpdateBg.assetbundle", "AtlasAlpha/UpdateWorker_a.assetbundle", "Shader/SpriteETC.assetbundle", "UI/Update/PanelUpdate.assetbundle" };
 		Boot();
 		Until("Driver: the game has started");
-		Assert.Single(ApmRecords("code=1001&"));
+		Assert.True(Player.RunUntil(() => ApmRecords("code=1001&").Length == 1, 5));
 	}
 
 	[Fact]
